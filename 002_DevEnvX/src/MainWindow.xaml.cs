@@ -2,9 +2,6 @@ using DevEnvX.AriaNgServer;
 using DevEnvX.DatabaseViews;
 using DevEnvX.Dialogs;
 using DevEnvX.Panes;
-using DevEnvX.RSA;
-using DevEnvX.Tray;
-using GeekDeskWpf;
 using HandyControl.Controls;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
@@ -1002,7 +999,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         }
     }
 
-    public async void Aria2Download(string uri, string? downloadPath)
+    public async void Aria2Download(string uri, string? downloadPath = null)
     {
         try
         {

@@ -1,10 +1,14 @@
-using HandyControl.Tools.Extension;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace DevEnvX.Panes;
+
+/// <summary>
+/// The indices of SetState's labels.
+/// </summary>
+public enum ProjectState { Stopped, Starting, Running }
 
 /// <summary>
 /// List entry for one ProjectInfo. It shows the name, description, port and run state, plus a
@@ -139,4 +143,6 @@ public class ProjectListBoxItem : ListBoxItem
         var states = new string[3] { "未运行", "启动中", "已运行" };
         tblState.Text = "状态：" + states[state];
     }
+
+    public void SetState(ProjectState state) => SetState((int)state);
 }

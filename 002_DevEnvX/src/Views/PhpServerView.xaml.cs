@@ -431,7 +431,7 @@ namespace DevEnvX.Views
                     bool isDebug = useApacheDebugModeToggle.IsChecked.Value;
                     return Task.Run(() =>
                     {
-                        ApaCtlClient.Start(noConsole: !isDebug, isDebug);
+                        ApaCtlClient.Start(createNoWindow: !isDebug, isDebug, "");
                     });
                 }
             }
