@@ -2,7 +2,6 @@
 // icon in the tray through Windows Forms; a left click raises Click, a double click raises
 // MouseDoubleClick and a right click opens ContextMenu at the cursor.
 using System;
-using System.Drawing;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls.Primitives;
@@ -21,7 +20,7 @@ namespace HandyControl.Controls
 
         public NotifyIcon()
         {
-            trayIcon.Icon = Icon.ExtractAssociatedIcon(Assembly.GetEntryAssembly().Location);
+            trayIcon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetEntryAssembly().Location);
             trayIcon.MouseClick += TrayIcon_MouseClick;
             trayIcon.MouseDoubleClick += (_, _) => MouseDoubleClick?.Invoke(this, new RoutedEventArgs());
             trayIcon.Visible = true;
@@ -35,10 +34,12 @@ namespace HandyControl.Controls
             }
             else if (e.Button == Forms.MouseButtons.Right && ContextMenu != null)
             {
-                var cursor = Forms.Control.MousePosition;
+                // The cursor comes in device pixels; the menu is placed in WPF's units.
+                var cursor = new Point(Forms.Control.MousePosition.X, Forms.Control.MousePosition.Y);
+                var point = PresentationSource.FromVisual(this)?.CompositionTarget.TransformFromDevice.Transform(cursor) ?? cursor;
                 ContextMenu.Placement = PlacementMode.AbsolutePoint;
-                ContextMenu.HorizontalOffset = cursor.X;
-                ContextMenu.VerticalOffset = cursor.Y;
+                ContextMenu.HorizontalOffset = point.X;
+                ContextMenu.VerticalOffset = point.Y;
                 ContextMenu.IsOpen = true;
             }
         }
