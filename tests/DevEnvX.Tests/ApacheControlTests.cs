@@ -66,6 +66,7 @@ namespace DevEnvX.Tests
             }
             Assert.False(controller.IsHttpdRunning());
             Assert.Throws<WebException>(() => Get(url));
+            Directory.Delete(root, true);
         }
 
         [Fact]

@@ -5,7 +5,8 @@ namespace DevEnvX.Tests
 {
     /// <summary>
     /// Runs a test inside a new folder <c>&lt;temp&gt;/&lt;guid&gt;/app</c>, so that the code's
-    /// "../" paths land in the temp folder beside it; restores the working folder on Dispose.
+    /// "../" paths land in the temp folder beside it; Dispose restores the working folder and
+    /// deletes the temp folder.
     /// </summary>
     public sealed class WorkingFolder : IDisposable
     {
@@ -21,6 +22,7 @@ namespace DevEnvX.Tests
         public void Dispose()
         {
             Environment.CurrentDirectory = previous;
+            Directory.Delete(Parent, true);
         }
     }
 }
