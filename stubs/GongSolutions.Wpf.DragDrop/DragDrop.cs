@@ -29,6 +29,9 @@ namespace GongSolutions.Wpf.DragDrop
             public DragDropEffects Effects { get; set; }
         }
 
+        // The format under which a drag carries the dragged item.
+        private static readonly string DataFormat = typeof(DragDrop).FullName;
+
         // The drag in progress: WPF's DoDragDrop runs its own loop, so one drag at a time.
         private static Point dragStart;
         private static object draggedItem;
@@ -72,7 +75,7 @@ namespace GongSolutions.Wpf.DragDrop
             dragSource = itemsControl;
             try
             {
-                System.Windows.DragDrop.DoDragDrop(itemsControl, new DataObject(typeof(DragDrop).FullName, draggedItem), DragDropEffects.Move | DragDropEffects.Copy);
+                System.Windows.DragDrop.DoDragDrop(itemsControl, new DataObject(DataFormat, draggedItem), DragDropEffects.Move | DragDropEffects.Copy);
             }
             finally
             {
@@ -97,13 +100,13 @@ namespace GongSolutions.Wpf.DragDrop
         {
             var itemsControl = (ItemsControl)sender;
             var handler = GetDropHandler(itemsControl);
-            if (handler == null || dragSource != itemsControl || !e.Data.GetDataPresent(typeof(DragDrop).FullName))
+            if (handler == null || dragSource != itemsControl || !e.Data.GetDataPresent(DataFormat))
             {
                 return;
             }
             var info = new DropInfo
             {
-                Data = e.Data.GetData(typeof(DragDrop).FullName),
+                Data = e.Data.GetData(DataFormat),
                 TargetItem = ItemUnderMouse(itemsControl, e.OriginalSource),
             };
             call(handler, info);
