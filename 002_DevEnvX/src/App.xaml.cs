@@ -27,6 +27,8 @@ public partial class App : Application
     /// </summary>
     protected override void OnStartup(StartupEventArgs e)
     {
+        // A start from the Run key gets another working folder; every path is relative to the exe's.
+        Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
         instanceMutex = new Mutex(true, "DevEnvX.SingleInstance", out bool createdNew);
         if (!createdNew)
         {

@@ -534,6 +534,8 @@ namespace DevEnvX.Views
             string[] phpDirs = Directory.GetDirectories("../php/");
             foreach (var dir in phpDirs)
             {
+                if (!File.Exists("../php/" + dir + "/php.ini"))
+                    continue;
                 string[] phpiContent = File.ReadAllLines("../php/" + dir + "/php.ini");
                 string extensionDir = Path.GetFullPath("../php/" + dir).Replace("\\", "/") + "/ext";
                 bool hasChanged = false;
@@ -754,7 +756,8 @@ namespace DevEnvX.Views
 
         private void cbbPHPs_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            LoadPhpConfig();
+            if (cbbPHPs.SelectedItem != null)
+                LoadPhpConfig();
         }
 
         /// <summary>
