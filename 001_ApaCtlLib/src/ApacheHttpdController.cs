@@ -117,7 +117,15 @@ namespace ApaCtlLib
 
         public void Restart()
         {
-            // Always goes through the service name even when httpd runs as a plain process.
+            // A plain child process is started again with the arguments it was started with;
+            // Start stops it first.
+            if (serviceCtl == null)
+            {
+                var info = serverProcess?.StartInfo;
+                if (info != null)
+                    Start(info.WindowStyle == ProcessWindowStyle.Hidden, false, info.Arguments);
+                return;
+            }
             Process.Start(new ProcessStartInfo() { UseShellExecute = false, CreateNoWindow = true, FileName = HttpdPath, Arguments = $"-k restart -n {ServiceName}" }).WaitForExit();
             serviceCtl = GetService(ServiceName);
         }
@@ -137,31 +145,32 @@ namespace ApaCtlLib
                     foreach(Process p in Process.GetProcessesByName("httpd"))
                     {
                         // Matching by full path kills both the parent and the child worker that
-                        // share this executable.
-                        if (!p.HasExited && Path.GetFullPath(p.MainModule.FileName) == HttpdPath)
+                        // share this executable; a process whose MainModule cannot be read is
+                        // skipped, as in Init.
+                        try
                         {
-                            try
+                            if (!p.HasExited && Path.GetFullPath(p.MainModule.FileName) == HttpdPath)
                             {
                                 p.Kill();
                                 p.WaitForExit();
                             }
-                            catch { }
                         }
+                        catch { }
                     }
                     //停止fastcgi
                     foreach (Process p in Process.GetProcessesByName("php-cgi"))
                     {
                         // Path is relative to the working directory; php-cgi processes under that
                         // folder are killed too, since they outlive httpd.
-                        if (!p.HasExited && Path.GetFullPath(p.MainModule.FileName).StartsWith(Path.GetFullPath("../php")))
+                        try
                         {
-                            try
+                            if (!p.HasExited && Path.GetFullPath(p.MainModule.FileName).StartsWith(Path.GetFullPath("../php")))
                             {
                                 p.Kill();
                                 p.WaitForExit();
                             }
-                            catch { }
                         }
+                        catch { }
                     }
                 }
                 catch(Exception ex)

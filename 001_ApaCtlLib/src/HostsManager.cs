@@ -10,7 +10,7 @@ namespace ApaCtlLib
 {
     /// <summary>
     /// Edits the system hosts file in place; every write needs rights that
-    /// GrantCurrentUserWriteAccess tries to obtain first.
+    /// GrantCurrentUserWriteAccess tries to obtain first and takes back after.
     /// </summary>
     public class HostsManager : IHostsManager
     {
@@ -53,9 +53,15 @@ namespace ApaCtlLib
 
                 // 确保有写入权限
                 GrantCurrentUserWriteAccess();
-
-                // 写入文件
-                File.AppendAllText(HostsFilePath, Environment.NewLine + newLine, Encoding.UTF8);
+                try
+                {
+                    // 写入文件
+                    File.AppendAllText(HostsFilePath, Environment.NewLine + newLine, Encoding.UTF8);
+                }
+                finally
+                {
+                    GrantCurrentUserWriteAccess(false);
+                }
                 
                 return true;
             }
@@ -79,29 +85,35 @@ namespace ApaCtlLib
                 var entries = ReadAllEntries();
 
                 // Permission is granted once before the loop, even if every domain is later
-                // skipped.
+                // skipped, and taken back after it.
                 GrantCurrentUserWriteAccess();
-
-                foreach (var domain in domains)
+                try
                 {
-                    if (string.IsNullOrWhiteSpace(domain))
-                        continue;
-                    // 检查是否已存在相同的域名
-                    if (entries.Any(e => e.Domain.Equals(domain, StringComparison.OrdinalIgnoreCase)))
-                        continue;
-
-                    string newLine = $"{ipAddress}\t{domain}";
-                    // Added to the in-memory list so a duplicate later in the same array is
-                    // skipped.
-                    entries.Add(new HostsEntry
+                    foreach (var domain in domains)
                     {
-                        IPAddress = ipAddress,
-                        Domain = domain,
-                        RawLine = newLine
-                    });
+                        if (string.IsNullOrWhiteSpace(domain))
+                            continue;
+                        // 检查是否已存在相同的域名
+                        if (entries.Any(e => e.Domain.Equals(domain, StringComparison.OrdinalIgnoreCase)))
+                            continue;
 
-                    // 写入文件
-                    File.AppendAllText(HostsFilePath, Environment.NewLine + newLine, Encoding.UTF8);
+                        string newLine = $"{ipAddress}\t{domain}";
+                        // Added to the in-memory list so a duplicate later in the same array is
+                        // skipped.
+                        entries.Add(new HostsEntry
+                        {
+                            IPAddress = ipAddress,
+                            Domain = domain,
+                            RawLine = newLine
+                        });
+
+                        // 写入文件
+                        File.AppendAllText(HostsFilePath, Environment.NewLine + newLine, Encoding.UTF8);
+                    }
+                }
+                finally
+                {
+                    GrantCurrentUserWriteAccess(false);
                 }
                 // True even when nothing was written, e.g. all domains already present.
                 return true;
@@ -127,10 +139,15 @@ namespace ApaCtlLib
                 
                 // 确保有写入权限
                 GrantCurrentUserWriteAccess();
-                
-                // Rewrites the whole file, so blank lines, standalone comments and extra hosts on
-                // a line are lost.
-                WriteAllEntries(entries);
+                try
+                {
+                    // Rewrites the file from its own lines, so only the removed hostnames go.
+                    WriteAllEntries(entries);
+                }
+                finally
+                {
+                    GrantCurrentUserWriteAccess(false);
+                }
                 
                 return true;
             }
@@ -151,8 +168,8 @@ namespace ApaCtlLib
             
             try
             {
-                // A missing or unreadable file yields an empty list, so a later WriteAllEntries
-                // would leave only the localhost lines.
+                // A missing or unreadable file throws, so RemoveEntry never rewrites it from an
+                // empty list.
                 var lines = File.ReadAllLines(HostsFilePath, Encoding.UTF8);
                 
                 foreach (var line in lines)
@@ -164,32 +181,34 @@ namespace ApaCtlLib
                         continue;
                     
                     // 解析有效行
-                    var parts = trimmedLine.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    var parts = trimmedLine.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                     if (parts.Length >= 2)
                     {
                         var ipAddress = parts[0];
-                        // Further hostnames on the same line are ignored.
-                        var domain = parts[1];
                         
                         // 检查是否有行内注释
                         var comment = trimmedLine.Contains("#") ? 
                             trimmedLine.Substring(trimmedLine.IndexOf("#") + 1).Trim() : null;
                         
-                        // RawLine keeps the untrimmed text, but WriteAllEntries rebuilds lines
-                        // from the fields instead.
-                        entries.Add(new HostsEntry
+                        // Every hostname on the line is an entry of its own; RawLine keeps the
+                        // untrimmed text, which WriteAllEntries matches to find the line again.
+                        foreach (var domain in parts.Skip(1))
                         {
-                            IPAddress = ipAddress,
-                            Domain = domain,
-                            Comment = comment,
-                            RawLine = line
-                        });
+                            entries.Add(new HostsEntry
+                            {
+                                IPAddress = ipAddress,
+                                Domain = domain,
+                                Comment = comment,
+                                RawLine = line
+                            });
+                        }
                     }
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"读取 hosts 文件失败: {ex.Message}");
+                throw;
             }
             
             return entries;
@@ -198,11 +217,12 @@ namespace ApaCtlLib
         /// <summary>
         /// 将所有Hosts条目写入Hosts文件
         /// </summary>
-        /// <param name="entries">要写入的Hosts条目</param>
+        /// <param name="entries">要写入的Hosts条目, read from the file by ReadAllEntries</param>
         private void WriteAllEntries(List<HostsEntry> entries)
         {
             try
             {
+                var lines = File.ReadAllLines(HostsFilePath, Encoding.UTF8);
                 // 创建临时文件
                 using (var writer = new StreamWriter(TempHostsFilePath, false, Encoding.UTF8))
                 {
@@ -213,17 +233,26 @@ namespace ApaCtlLib
                     writer.WriteLine("127.0.0.1\tlocalhost");
                     writer.WriteLine("::1\tlocalhost");
 
-                    // 写入其他条目
-                    foreach (var entry in entries)
+                    // 写入其他行: blank lines and comments stay as they are (but for the comment
+                    // above), and each entry line keeps the hostnames still in the list
+                    foreach (var rawLine in lines)
                     {
+                        var trimmedLine = rawLine.Trim();
+                        if (string.IsNullOrWhiteSpace(trimmedLine) || trimmedLine.StartsWith("#"))
+                        {
+                            if (trimmedLine != "# localhost name resolution is handled within DNS itself.")
+                                writer.WriteLine(rawLine);
+                            continue;
+                        }
                         // 跳过localhost条目
-                        if (entry.Domain.Equals("localhost", StringComparison.OrdinalIgnoreCase))
+                        var kept = entries.Where(e => e.RawLine == rawLine && !e.Domain.Equals("localhost", StringComparison.OrdinalIgnoreCase)).ToList();
+                        if (kept.Count == 0)
                             continue;
                         
-                        string line = $"{entry.IPAddress}\t{entry.Domain}";
-                        if (!string.IsNullOrWhiteSpace(entry.Comment))
+                        string line = $"{kept[0].IPAddress}\t{string.Join(" ", kept.Select(e => e.Domain).Distinct())}";
+                        if (!string.IsNullOrWhiteSpace(kept[0].Comment))
                         {
-                            line += $" # {entry.Comment}";
+                            line += $" # {kept[0].Comment}";
                         }
                         writer.WriteLine(line);
                     }
@@ -244,9 +273,9 @@ namespace ApaCtlLib
         }
 
         /// <summary>
-        /// 授予当前用户对Hosts文件的写入权限
+        /// 授予当前用户对Hosts文件的写入权限; with grant false it takes the rule back
         /// </summary>
-        private void GrantCurrentUserWriteAccess()
+        private void GrantCurrentUserWriteAccess(bool grant = true)
         {
             try
             {
@@ -254,13 +283,17 @@ namespace ApaCtlLib
                 var fileSecurity = fileInfo.GetAccessControl();
                 
                 var identity = WindowsIdentity.GetCurrent().User;
-                // Adds an explicit Allow Modify rule each call; it persists on the file after the
-                // process ends.
-                fileSecurity.AddAccessRule(new FileSystemAccessRule(identity, 
+                // The explicit Allow Modify rule is held for one write only: every caller takes it
+                // back once the file is written, so no later unelevated process can edit hosts.
+                var rule = new FileSystemAccessRule(identity, 
                     FileSystemRights.Modify, 
                     InheritanceFlags.None, 
                     PropagationFlags.None, 
-                    AccessControlType.Allow));
+                    AccessControlType.Allow);
+                if (grant)
+                    fileSecurity.AddAccessRule(rule);
+                else
+                    fileSecurity.RemoveAccessRuleSpecific(rule);
                 
                 // Needs administrator rights itself, so an unelevated caller throws here and the
                 // caller returns false.

@@ -28,6 +28,16 @@ namespace DevEnvX.Tests
                 return client.DownloadString(url);
         }
 
+        static string GetOnceUp(string url)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                try { return Get(url); }
+                catch (WebException) { Thread.Sleep(200); }
+            }
+            return null;
+        }
+
         static void DriveApache(IApacheHttpdController controller)
         {
             string root = Path.Combine(Path.GetTempPath(), "apache-" + Guid.NewGuid().ToString("N"));
@@ -52,13 +62,16 @@ namespace DevEnvX.Tests
             try
             {
                 Assert.True(controller.IsHttpdRunning());
-                string body = null;
-                for (int i = 0; i < 50 && body == null; i++)
-                {
-                    try { body = Get(url); }
-                    catch (WebException) { Thread.Sleep(200); }
-                }
-                Assert.Equal("hello from httpd", body);
+                Assert.Equal("hello from httpd", GetOnceUp(url));
+
+                // With no service installed, Restart starts the child process again, which reads
+                // the changed configuration.
+                Directory.CreateDirectory(root + "/htdocs2");
+                File.WriteAllText(root + "/htdocs2/hello.txt", "hello after restart");
+                File.WriteAllText(root + "/httpd.conf", File.ReadAllText(root + "/httpd.conf").Replace("/htdocs\"", "/htdocs2\""));
+                controller.Restart();
+                Assert.True(controller.IsHttpdRunning());
+                Assert.Equal("hello after restart", GetOnceUp(url));
             }
             finally
             {

@@ -15,6 +15,9 @@ namespace DevEnvX.Tests
             using (new WorkingFolder())
             {
                 string hosts = @"C:\Windows\System32\drivers\etc\hosts";
+                // An unreadable file throws, so RemoveEntry does not rewrite hosts from nothing.
+                Assert.ThrowsAny<IOException>(() => new HostsManager().ReadAllEntries());
+
                 Directory.CreateDirectory("C:/Windows/System32/drivers/etc");
                 File.WriteAllText(hosts,
                     "# a comment line\n\n   \n127.0.0.1\tlocalhost\n" +
@@ -23,7 +26,7 @@ namespace DevEnvX.Tests
 
                 var entries = new HostsManager().ReadAllEntries();
 
-                Assert.Equal(new[] { "localhost", "blog.local", "a.local" }, entries.Select(e => e.Domain));
+                Assert.Equal(new[] { "localhost", "blog.local", "a.local", "b.local" }, entries.Select(e => e.Domain));
                 Assert.Equal("10.0.0.5", entries[1].IPAddress);
                 Assert.Equal("my blog", entries[1].Comment);
                 Assert.Null(entries[2].Comment);
