@@ -69,6 +69,7 @@ public class LocalEnvVar
     public void Save()
     {
         var json = JsonConvert.SerializeObject(this);
+        Directory.CreateDirectory("config");
         File.WriteAllText(filename, json);
     }
 
@@ -194,22 +195,22 @@ public class LocalEnvVar
         if (composerEnv != null)
             scripts.Add("set COMPOSER=\"" + composerEnv + "\\composer.phar\"");
         // A stale composer.phar link in workDir is removed first so mklink can recreate it for the
-        // chosen version; a failed delete is ignored.
+        // chosen version; a failed delete is ignored, and a real file of the project's stays.
         if (composerEnv != null)
         {
             try
             {
-                File.Delete(workDir + "/composer.phar");
+                DeleteComposerLink(workDir);
             }
             catch
             {
             }
 
-            scripts.Add("@mklink composer.phar " + composerEnv + "\\composer.phar");
+            scripts.Add("@mklink composer.phar \"" + composerEnv + "\\composer.phar\"");
         }
 
         if (cangjieEnv != null)
-            scripts.Add(cangjieEnv + "/envsetup.bat");
+            scripts.Add("\"" + cangjieEnv + "/envsetup.bat\"");
         if (javaEnv != null)
             scripts.Add("set JAVA_HOME=" + javaEnv);
         if (goEnv != null)
@@ -297,10 +298,20 @@ public class LocalEnvVar
         try
         {
             Console.WriteLine(p.StartInfo.WorkingDirectory);
-            File.Delete(p.StartInfo.WorkingDirectory + "/composer.phar");
+            DeleteComposerLink(p.StartInfo.WorkingDirectory);
         }
         catch
         {
         }
+    }
+
+    /// <summary>
+    /// Only the link that mklink made is a reparse point; a composer.phar of the project's own is
+    /// left alone.
+    /// </summary>
+    private static void DeleteComposerLink(string workDir)
+    {
+        if (File.Exists(workDir + "/composer.phar") && File.GetAttributes(workDir + "/composer.phar").HasFlag(FileAttributes.ReparsePoint))
+            File.Delete(workDir + "/composer.phar");
     }
 }

@@ -103,7 +103,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         AutoUpdaterDotNET.AutoUpdater.ShowSkipButton = false;
         AutoUpdaterDotNET.AutoUpdater.SetOwner(this);
         AutoUpdaterDotNET.AutoUpdater.UpdateFormSize = new System.Drawing.Size(600, 500);
-        AutoUpdaterDotNET.AutoUpdater.Start("http://www.vendor-portal.example/DevEnvX/updates/update.xml");
+        AutoUpdaterDotNET.AutoUpdater.Start("https://www.vendor-portal.example/DevEnvX/updates/update.xml");
 
         //Visual Studio Code 路径
         VSCodePath = GetVSCodeInstallPath();
@@ -165,7 +165,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                     new()
                     {
                         name = "FastGithub",
-                        url = "http://203.0.113.10:32987/downloads/apps/fastgithub.7z"
+                        url = "https://203.0.113.10:32987/downloads/apps/fastgithub.7z"
                     },
                 };
             }
@@ -180,11 +180,13 @@ public partial class MainWindow : HandyControl.Controls.Window
             || navUri.AbsolutePath != "/ad/index.html")
         {
             e.Cancel = true;
-            Process.Start(new ProcessStartInfo()
-            {
-                FileName = e.Uri,
-                UseShellExecute = true
-            });
+            // Only web pages go to the default browser; other schemes would start local programs.
+            if (navUri?.Scheme == Uri.UriSchemeHttp || navUri?.Scheme == Uri.UriSchemeHttps)
+                Process.Start(new ProcessStartInfo()
+                {
+                    FileName = e.Uri,
+                    UseShellExecute = true
+                });
         }
     }
 
@@ -796,7 +798,7 @@ public partial class MainWindow : HandyControl.Controls.Window
 
     public static bool IsStartupAtOSLogin()
     {
-        RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+        using RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
         return rk.GetValue(nameof(DevEnvX)) != null;
     }
 
@@ -1004,7 +1006,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         try
         {
             var client = $"http://127.0.0.1:{Aria2RpcSrvPort}/jsonrpc";
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             var rpc = new Aria2NetClient(client, Aria2RpcSecret, httpClient);
 
             Dictionary<string, object> options = new();
@@ -1140,7 +1142,7 @@ public partial class MainWindow : HandyControl.Controls.Window
             var url = extendAppInfos?.Where(item => item.name == "StarCat")?.FirstOrDefault()?.url;
             if (url != null)
             {
-                StartSetupApps(fastGithubMenuItem, "StarCat", url, () =>
+                StartSetupApps(xdestToCatDesk, "StarCat", url, () =>
                 {
                     if (File.Exists("../Streaming/CyvaVia.exe"))
                     {

@@ -42,9 +42,10 @@ namespace DevEnvX
             }
             else
             {
-                // A file containing only "null" deserializes to null, and the dbServers check
-                // below then throws.
-                setting = JsonConvert.DeserializeObject<MySettings>(File.ReadAllText("config/x.config"));
+                // An empty file or one holding only "null" deserializes to null and gets the
+                // defaults.
+                setting = JsonConvert.DeserializeObject<MySettings>(File.ReadAllText("config/x.config"))
+                    ?? new MySettings() { workBaseDir = "../Projects" };
             }
             if (setting.dbServers == null)
             {
@@ -76,7 +77,8 @@ namespace DevEnvX
         public void Save()
         {
             string json = JsonConvert.SerializeObject(this);
-            // WriteAllText throws if the config folder does not exist; nothing here creates it.
+            // On a first run the config folder may not exist yet.
+            Directory.CreateDirectory("config");
             File.WriteAllText("config/x.config", json);
         }
 

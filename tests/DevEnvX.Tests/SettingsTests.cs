@@ -15,10 +15,12 @@ namespace DevEnvX.Tests
         {
             using (new WorkingFolder())
             {
-                Directory.CreateDirectory("config");
                 var settings = MySettings.Load();
                 Assert.Equal("../Projects", settings.workBaseDir);
                 Assert.Equal(new[] { "pgsql", "mongodb", "redis" }, settings.dbServers.Keys);
+                // A first run saves before any config folder exists.
+                settings.Save();
+                Assert.True(File.Exists("config/x.config"));
 
                 File.WriteAllText("config/x.config", "{\"selectedLang\":\"Go\",\"dbServers\":{\"pgsql\":{\"autoStart\":true}}}");
                 settings = MySettings.Load();

@@ -44,6 +44,7 @@ namespace DevEnvX.AriaNgServer
 			webViewAriaNg.Source = new Uri(url);
 
 			appsList = new AppsList(lstApps);
+			Closed += (_, _) => appsList.Dispose();
 		}
 
 		private void WebViewHome_SourceChanged(object? sender, CoreWebView2SourceChangedEventArgs e)
@@ -196,7 +197,7 @@ namespace DevEnvX.AriaNgServer
 				{
 					webViewHome.Source = new Uri(txtUrl.Text);
 				} catch { 
-					webViewHome.Source = new Uri($"https://cn.bing.com/search?q="+txtUrl.Text);
+					webViewHome.Source = new Uri($"https://cn.bing.com/search?q="+Uri.EscapeDataString(txtUrl.Text));
 				}
 				webViewHome.Focus();
 			}
@@ -359,6 +360,7 @@ namespace DevEnvX.AriaNgServer
 	class AppsList
 	{
 		private ListBox listBox;
+		private FileSystemWatcher watcher;
 		public AppsList(ListBox listBox)
 		{
 			Directory.CreateDirectory("../downloads");
@@ -367,7 +369,7 @@ namespace DevEnvX.AriaNgServer
 			ListFiles();
 			// 文件监视器
 
-			FileSystemWatcher watcher = new FileSystemWatcher()
+			watcher = new FileSystemWatcher()
 			{
 				Path = "../downloads",
 				NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastAccess,
@@ -380,6 +382,11 @@ namespace DevEnvX.AriaNgServer
 			watcher.Changed += OnFileChanged;
 			watcher.Error += OnError;
 		}
+
+		/// <summary>
+		/// The window's list is gone once it closes, so its watcher goes with it.
+		/// </summary>
+		public void Dispose() => watcher.Dispose();
 
 		public void ListFiles()
 		{

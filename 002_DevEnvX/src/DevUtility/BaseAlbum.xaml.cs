@@ -61,6 +61,10 @@ namespace DevEnvX.DevUtility
             {
                 url = File.ReadAllText(cachePath + "/" + Pref + ".txt");
             }
+            else if (urlList.Count == 0)
+            {
+                return;
+            }
             else
             {
                 url = urlList[0].Url;
@@ -223,7 +227,7 @@ namespace DevEnvX.DevUtility
             }
             catch (Exception exp)
             {
-                MessageBox.Show(e.ToString());
+                MessageBox.Show(exp.ToString());
             }
 
         }
@@ -251,7 +255,7 @@ namespace DevEnvX.DevUtility
 
             File.WriteAllText(basePath + "/pause.html", $"<style>body{{ margin:3rem; }}</style><a href=\"{webView.Source}\">{webView.Source}</a>");
 
-            webView.Source = new Uri(AppDomain.CurrentDomain.BaseDirectory + basePath + "/pause.html");
+            webView.Source = new Uri(Path.GetFullPath(basePath + "/pause.html"));
         }
 
 

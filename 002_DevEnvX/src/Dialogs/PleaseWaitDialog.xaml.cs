@@ -21,12 +21,19 @@ public partial class PleaseWaitDialog : HandyControl.Controls.Window
 
     /// <summary>
     /// The short delays let the dialog render before the wait and stay up briefly after it. The
-    /// task is created by the caller; this only awaits it.
+    /// task is created by the caller; this only awaits it, and shows the error of a failed one.
     /// </summary>
     async private void Window_Loaded(object sender, RoutedEventArgs e)
     {
         await System.Threading.Tasks.Task.Delay(50);
-        await workAction;
+        try
+        {
+            await workAction;
+        }
+        catch (Exception ex)
+        {
+            HandyControl.Controls.MessageBox.Show(ex.Message);
+        }
         await System.Threading.Tasks.Task.Delay(50);
         Close();
     }

@@ -225,13 +225,15 @@ namespace DevEnvX.Dialogs
 
         private void btnApply_Click(object sender, RoutedEventArgs e)
         {
-            // This list keeps only Name and UseAdministrator. Command text is dropped, and the
-            // default name is not stored.
+            // The project gets copies, so edits made after Apply stay in the dialog until OK or
+            // Apply.
             projectInfo.RunCommands = runCommands.Select(item => new RunCommand
             {
                 Name    = item.Name,
+                Command = item.Command,
                 UseAdministrator = item.UseAdministrator
             }).ToList();
+            projectInfo.UseRunCommand = useRunCommand;
             controlPane.UpdateProjectsDbItem(projectInfo);
             SaveAsCmd();
         }
@@ -292,6 +294,9 @@ namespace DevEnvX.Dialogs
             runCommands.Remove(rc);
             runCommands.Insert(callPathIdx, rc);
             runCommandsListBox.SelectedIndex = callPathIdx;
+            // Removing the combo box's selected item clears its selection, so it is set again.
+            if (cbbRunCommands.SelectedItem == null)
+                cbbRunCommands.SelectedItem = rc;
         }
 
         private void btnPosDown_Click(object sender, RoutedEventArgs e)
@@ -303,6 +308,8 @@ namespace DevEnvX.Dialogs
             runCommands.Remove(rc);
             runCommands.Insert(callPathIdx, rc);
             runCommandsListBox.SelectedIndex = callPathIdx;
+            if (cbbRunCommands.SelectedItem == null)
+                cbbRunCommands.SelectedItem = rc;
         }
 
         /// <summary>

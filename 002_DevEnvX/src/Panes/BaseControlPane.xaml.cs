@@ -101,7 +101,7 @@ namespace DevEnvX.Panes
                 string[] result = null;
                 // ReadAllLines is retried up to 100 times, 100 ms apart (about 10 seconds at
                 // most), because a watcher event can arrive while the editor still holds the file;
-                // if every attempt fails the result stays null.
+                // if every attempt fails, as when the file is deleted, no labels are returned.
                 for (int i = 0; i < 100; ++i)
                 {
                     try
@@ -119,7 +119,7 @@ namespace DevEnvX.Panes
                     }
                     break;
                 }
-                return result;
+                return result ?? new string[0];
             }
         }
 
@@ -170,6 +170,8 @@ namespace DevEnvX.Panes
             {
                 label = null;
             }
+            // Running projects keep their instances, which the server processes are stored under.
+            var running = customServerProcesses.Keys.Concat(GetProjects()).Where(info => info.Running).ToList();
             listMyProjects.Items.Clear();
             var query = myProjects.Query();
             if (!string.IsNullOrEmpty(label))
@@ -193,8 +195,11 @@ namespace DevEnvX.Panes
                 {
                     item.RunCommands = GetRunCommands();
                 }
-                listMyProjects.Items.Add(
-                    new ProjectListBoxItem(item, ProjectListBoxItem_Command));
+                var info = running.FirstOrDefault(r => r.Id == item.Id);
+                var projLbItem = new ProjectListBoxItem(info ?? item, ProjectListBoxItem_Command);
+                if (info != null)
+                    projLbItem.SetState(2);
+                listMyProjects.Items.Add(projLbItem);
             }
         }
 
@@ -216,9 +221,9 @@ namespace DevEnvX.Panes
 
         private void LoadProjFilterLabel(string[] lines)
         {
-            // The selected index is kept across reloads, so if lines are removed it can point at a
-            // different label or at the separator.
-            var index = cbbProjFilter.SelectedIndex != -1 ? cbbProjFilter.SelectedIndex : 0;
+            // The selected label is kept across reloads by its text, so removed lines before it do
+            // not shift the choice; with none, or with it gone, "全部" is chosen.
+            var selected = cbbProjFilter.SelectedItem as string;
             cbbProjFilter.Items.Clear();
             cbbProjFilter.Items.Add("全部");
             foreach (string item in lines)
@@ -232,7 +237,7 @@ namespace DevEnvX.Panes
             cbbProjFilter.Items.Add(new Separator() { Margin = new Thickness(0, 0, 0, 0) });
             cbbProjFilter.Items.Add("编辑标签");
 
-            cbbProjFilter.SelectedIndex = index;
+            cbbProjFilter.SelectedIndex = Math.Max(cbbProjFilter.Items.IndexOf(selected), 0);
         }
 
         private void chkProjLabel_Checked(object sender, RoutedEventArgs e)
@@ -329,7 +334,9 @@ namespace DevEnvX.Panes
                 Location = projDir.Replace(appDir, "..\\"),
                 Port = port,
                 LangVersion = langVersion,
-                OrderNo = listMyProjects.Items.Count,
+                // One above the highest stored number, so the new project comes first after a
+                // drag too, and with projects hidden by the filter.
+                OrderNo = myProjects.Count() == 0 ? 0 : myProjects.Max(item => item.OrderNo) + 1,
                 RunCommands = GetRunCommands(),
             };
             projInfo.UseRunCommand = projInfo.RunCommands[0].Name;
@@ -348,11 +355,11 @@ namespace DevEnvX.Panes
             if (ret == MessageBoxResult.OK)
             {
                 var projLbItem = listMyProjects.SelectedItem as ProjectListBoxItem;
-                // The record is deleted before the list item is removed, and the hosts entry is
-                // removed by DomainName only, with no Name + ".local" fallback.
+                // The record is deleted before the list item is removed, and the hosts entry goes
+                // by DomainName, or Name + ".local" when that is empty.
                 myProjects.Delete(projLbItem.Info.Id);
                 listMyProjects.Items.Remove(projLbItem);
-                MainWindow.Current.HostsManager.RemoveEntry(projLbItem.Info.DomainName);
+                MainWindow.Current.HostsManager.RemoveEntry(string.IsNullOrEmpty(projLbItem.Info.DomainName) ? projLbItem.Info.Name + ".local" : projLbItem.Info.DomainName);
 
                 try
                 {
@@ -458,7 +465,7 @@ namespace DevEnvX.Panes
             string url;
             if (MainWindow.Current.hostsMappingMenuItem.IsChecked)
             {
-                var domainName = projInfo.DomainName ?? projInfo.Name + ".local";
+                var domainName = string.IsNullOrEmpty(projInfo.DomainName) ? projInfo.Name + ".local" : projInfo.DomainName;
                 url = $"http://{domainName}:{projInfo.Port}";
                 MainWindow.Current.HostsManager.AddEntry("127.0.0.1", domainName);
             }
@@ -507,8 +514,8 @@ namespace DevEnvX.Panes
         {
             try
             {
-                // Running is set before the start is attempted and stays true even if the script
-                // is missing or the start throws.
+                // Running is set before the start is attempted and cleared again if the script is
+                // missing or the start throws.
                 projLbItem.Info.Running = true;
                 var projInfo = projLbItem.Info;
                 if (MainWindow.Current.hostsMappingMenuItem.IsChecked)
@@ -557,19 +564,23 @@ namespace DevEnvX.Panes
                     }
                     else
                     {
+                        projLbItem.Info.Running = false;
+                        projLbItem.SetState(0);
                         MessageBox.Show("未配置 " + runCommand.Name + " 运行脚本");
                     }
                 }
             }
             catch (Exception e)
             {
+                projLbItem.Info.Running = false;
+                projLbItem.SetState(0);
                 MessageBox.Show("启动失败：" + e.Message);
             }
         }
 
         public virtual void StopProjectServe(ProjectListBoxItem item)
         {
-            MainWindow.Current.HostsManager.RemoveEntry(item.Info.DomainName ?? item.Info.Name + ".local");
+            MainWindow.Current.HostsManager.RemoveEntry(string.IsNullOrEmpty(item.Info.DomainName) ? item.Info.Name + ".local" : item.Info.DomainName);
             if (customServerProcesses.TryGetValue(item.Info, out var process) && process != null)
             {
                 this.StopCustomServer(item.Info);
@@ -669,8 +680,11 @@ namespace DevEnvX.Panes
         {
             var projInfo = (listMyProjects.SelectedItem as ProjectListBoxItem).Info;
             var envVar = LocalEnvVar.Load();
-            // PhpPath is set from LangVersion whatever the project type.
-            envVar.PhpPath = projInfo.LangVersion;
+            // In a node pane LangVersion is the Node version; elsewhere PhpPath is set from it.
+            if (LitProjectType == "node")
+                envVar.NodePath = projInfo.LangVersion;
+            else
+                envVar.PhpPath = projInfo.LangVersion;
             LocalEnvVar.ExecCmd(false, envVar, projInfo.FullPath);
         }
 
@@ -717,7 +731,10 @@ namespace DevEnvX.Panes
             foreach (CheckBox item in projLabelPanel.Children)
             {
                 // The check state is set before the handlers are attached, so filling the boxes
-                // never writes to the database.
+                // never writes to the database; they are detached first, as the submenu can open
+                // twice in one opening of the menu.
+                item.Checked -= chkProjLabel_Checked;
+                item.Unchecked -= chkProjLabel_Checked;
                 item.IsChecked = ((IEnumerable<object>)projLabel).Contains(item.Content);
                 item.Checked += chkProjLabel_Checked;
                 item.Unchecked += chkProjLabel_Checked;
@@ -999,7 +1016,10 @@ namespace DevEnvX.Panes
 
             var projInfo = (listMyProjects.SelectedItem as ProjectListBoxItem).Info;
             var envVar = LocalEnvVar.Load();
-            envVar.PhpPath = projInfo.LangVersion;
+            if (LitProjectType == "node")
+                envVar.NodePath = projInfo.LangVersion;
+            else
+                envVar.PhpPath = projInfo.LangVersion;
             LocalEnvVar.ExecCmd(true, envVar, projInfo.FullPath);
         }
 

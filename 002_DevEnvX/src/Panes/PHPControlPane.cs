@@ -33,8 +33,8 @@ internal class PHPControlPane : BaseControlPane
 
     public override void RefeshLangVersions()
     {
-        // Keeps the current combo box choice across the rebuild. Only an empty previous choice
-        // falls back to the first version folder.
+        // Keeps the current combo box choice across the rebuild. When there was none, or its
+        // folder is gone, the first version folder is chosen.
         object selectedVersion = phpServer.cbbPHPs.SelectedItem;
         phpServer.cbbPHPs.Items.Clear();
         switchLangVersionMenuItem.Items.Clear();
@@ -47,7 +47,7 @@ internal class PHPControlPane : BaseControlPane
             switchLangVersionMenuItem.Items.Add(menuItem);
         }
         phpServer.cbbPHPs.SelectedItem = selectedVersion;
-        if (selectedVersion == null && phpServer.cbbPHPs.Items.Count > 0)
+        if (phpServer.cbbPHPs.SelectedItem == null && phpServer.cbbPHPs.Items.Count > 0)
         {
             phpServer.cbbPHPs.SelectedIndex = 0;
         }

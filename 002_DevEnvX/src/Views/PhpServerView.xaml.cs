@@ -45,6 +45,7 @@ namespace DevEnvX.Views
             public void Save()
             {
                 var data = JsonConvert.SerializeObject(this);
+                Directory.CreateDirectory("config");
                 File.WriteAllText(FileName, data);
             }
         }
@@ -353,7 +354,7 @@ namespace DevEnvX.Views
                     StopCustomServer(info);
                 }
             }
-            MainWindow.Current.HostsManager.RemoveEntry(info.Name + ".local");
+            MainWindow.Current.HostsManager.RemoveEntry(string.IsNullOrEmpty(info.DomainName) ? info.Name + ".local" : info.DomainName);
             StartServerCheck(out int customWebs, out int apaWebs);
             StartServer2(customWebs, apaWebs);
         }
@@ -395,14 +396,15 @@ namespace DevEnvX.Views
         {
             Directory.CreateDirectory("../apache24/conf/vhosts");
             string[] filenames = Directory.GetFiles("../apache24/conf/vhosts");
+            // The listed projects' files stay, so WriteVirtualHost keeps their hand edits.
             List<string> projectNames = new List<string>();
             foreach (ProjectListBoxItem item in controlPane.listMyProjects.Items)
             {
-                projectNames.Add(item.Name);
+                projectNames.Add($"{item.Info.Name}_{item.Info.Port}.conf");
             }
             foreach (var filename in filenames)
             {
-                if (!projectNames.Contains(filename))
+                if (!projectNames.Contains(Path.GetFileName(filename)))
                 {
                     File.Delete(filename);
                 }
@@ -455,7 +457,7 @@ namespace DevEnvX.Views
                 {
                     if (projInfo.UseCustomStarter)
                     {
-                        try { File.Delete("../apache24/conf/vhosts/" + projInfo.Name + ".conf"); } catch { }
+                        try { File.Delete($"../apache24/conf/vhosts/{projInfo.Name}_{projInfo.Port}.conf"); } catch { }
                         try
                         {
                             if (!customServerProcesses.TryGetValue(projInfo, out var p) || p == null ||
@@ -465,8 +467,8 @@ namespace DevEnvX.Views
                                 LocalEnvVar localEnvVar = LocalEnvVar.Load();
                                 localEnvVar.PhpPath = projInfo.LangVersion;
                                 // When UseRunCommand is null the first run command is used. An
-                                // empty list or a missing name throws, and the empty catch below
-                                // swallows that, leaving the project not started.
+                                // empty list or a missing name throws, and the catch below shows
+                                // that and marks the project stopped.
                                 RunCommand command = projInfo.UseRunCommand != null ? projInfo.RunCommands.Where(a => a.Name == projInfo.UseRunCommand).FirstOrDefault() : projInfo.RunCommands[0];
                                 // PORT is set before the start script runs, and the script name
                                 // follows the pattern "devenvx-<command name>-start.cmd".
@@ -480,7 +482,12 @@ namespace DevEnvX.Views
                                 MainWindow.Current.HostsManager.AddEntry("127.0.0.1", servername);
                             }
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            projInfo.Running = false;
+                            item.SetState(ProjectState.Stopped);
+                            MessageBox.Show("启动失败：" + ex.Message);
+                        }
                     }
                     else
                     {
@@ -518,14 +525,14 @@ namespace DevEnvX.Views
                         }
                         else
                         {
-                            try { File.Delete("../apache24/conf/vhosts/" + projInfo.Name + ".conf"); } catch { }
+                            try { File.Delete($"../apache24/conf/vhosts/{projInfo.Name}_{projInfo.Port}.conf"); } catch { }
                         }
                     }
                 }
                 else
                 {
                     item.SetState(ProjectState.Stopped);
-                    File.Delete("../apache24/conf/vhosts/" + projInfo.Name + ".conf");
+                    File.Delete($"../apache24/conf/vhosts/{projInfo.Name}_{projInfo.Port}.conf");
                 }
             }
 
@@ -786,9 +793,10 @@ namespace DevEnvX.Views
         }
 
         /// <summary>
-        /// Both port boxes share this source, so a change in one cancels the other's pending save.
+        /// Each port box has its own source, so a change in one leaves the other's pending save.
         /// </summary>
         private CancellationTokenSource delaySaveCts; // 用于保存最后的文件以避免频繁写入
+        private CancellationTokenSource delayXDebugSaveCts;
 
 #pragma warning disable VSTHRD100 // 避免异步为 Void
         /// <summary>
@@ -814,11 +822,11 @@ namespace DevEnvX.Views
         private async void txtPhpXDebugPort_TextChanged(object sender, FunctionEventArgs<double> e)
         {
             if (phpConfigLoading) return;
-            delaySaveCts?.Cancel();
-            delaySaveCts = new CancellationTokenSource();
+            delayXDebugSaveCts?.Cancel();
+            delayXDebugSaveCts = new CancellationTokenSource();
             try
             {
-                await Task.Delay(TimeSpan.FromSeconds(1), delaySaveCts.Token);
+                await Task.Delay(TimeSpan.FromSeconds(1), delayXDebugSaveCts.Token);
                 new IniFile("../php/" + cbbPHPs.SelectedItem?.ToString() + "/php.ini")
                     .Write("Xdebug", "xdebug.remote_port", txtPhpXDebugPort.Value.ToString());
             }
