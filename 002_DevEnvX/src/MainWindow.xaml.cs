@@ -639,7 +639,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         {
             foreach (var proj in item.Value.GetProjects())
             {
-                string domain = (string.IsNullOrEmpty(proj.DomainName) ? proj.Name + ".local" : proj.DomainName);
+                string domain = proj.EffectiveDomainName;
                 rmvHosts.Add(domain);
             }
         }
@@ -890,7 +890,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                     if (!proItem.Running)
                         continue;
 
-                    string domain = (string.IsNullOrEmpty(proItem.DomainName) ? proItem.Name + ".local" : proItem.DomainName);
+                    string domain = proItem.EffectiveDomainName;
                     hostsList.Add(domain);
                 }
             }
@@ -903,7 +903,7 @@ public partial class MainWindow : HandyControl.Controls.Window
             {
                 foreach (var proItem in pair.Value.GetProjects())
                 {
-                    string domain = (string.IsNullOrEmpty(proItem.DomainName) ? proItem.Name + ".local" : proItem.DomainName);
+                    string domain = proItem.EffectiveDomainName;
                     hostsList.Add(domain);
                 }
             }

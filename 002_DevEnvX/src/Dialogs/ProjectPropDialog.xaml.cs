@@ -66,9 +66,7 @@ namespace DevEnvX.Dialogs
 
             // The old domain is worked out before the fields are overwritten, with the same
             // ".local" fallback. This lets the entry written earlier be found and removed.
-            var oldDomain = string.IsNullOrEmpty(projectInfo.DomainName)
-                ? projectInfo.Name + ".local"
-                : projectInfo.DomainName;
+            var oldDomain = projectInfo.EffectiveDomainName;
 
             MainWindow.Current.HostsManager.RemoveEntry(oldDomain);
 
@@ -89,9 +87,7 @@ namespace DevEnvX.Dialogs
             // switched on in the main window.
             if (MainWindow.Current.hostsMappingMenuItem.IsChecked)
             {
-                var domain = string.IsNullOrEmpty(projectInfo.DomainName)
-                    ? projectInfo.Name + ".local"
-                    : projectInfo.DomainName;
+                var domain = projectInfo.EffectiveDomainName;
 
                 MainWindow.Current.HostsManager.AddEntry("127.0.0.1", domain);
             }

@@ -359,7 +359,7 @@ namespace DevEnvX.Panes
                 // by DomainName, or Name + ".local" when that is empty.
                 myProjects.Delete(projLbItem.Info.Id);
                 listMyProjects.Items.Remove(projLbItem);
-                MainWindow.Current.HostsManager.RemoveEntry(string.IsNullOrEmpty(projLbItem.Info.DomainName) ? projLbItem.Info.Name + ".local" : projLbItem.Info.DomainName);
+                MainWindow.Current.HostsManager.RemoveEntry(projLbItem.Info.EffectiveDomainName);
 
                 try
                 {
@@ -465,7 +465,7 @@ namespace DevEnvX.Panes
             string url;
             if (MainWindow.Current.hostsMappingMenuItem.IsChecked)
             {
-                var domainName = string.IsNullOrEmpty(projInfo.DomainName) ? projInfo.Name + ".local" : projInfo.DomainName;
+                var domainName = projInfo.EffectiveDomainName;
                 url = $"http://{domainName}:{projInfo.Port}";
                 MainWindow.Current.HostsManager.AddEntry("127.0.0.1", domainName);
             }
@@ -520,7 +520,7 @@ namespace DevEnvX.Panes
                 var projInfo = projLbItem.Info;
                 if (MainWindow.Current.hostsMappingMenuItem.IsChecked)
                 {
-                    var domainName = string.IsNullOrEmpty(projInfo.DomainName) ? projInfo.Name + ".local" : projInfo.DomainName;
+                    var domainName = projInfo.EffectiveDomainName;
                     MainWindow.Current.HostsManager.AddEntry("127.0.0.1", domainName);
                 }
                 if (customServerProcesses.TryGetValue(projInfo, out var process) && process != null)
@@ -580,7 +580,7 @@ namespace DevEnvX.Panes
 
         public virtual void StopProjectServe(ProjectListBoxItem item)
         {
-            MainWindow.Current.HostsManager.RemoveEntry(string.IsNullOrEmpty(item.Info.DomainName) ? item.Info.Name + ".local" : item.Info.DomainName);
+            MainWindow.Current.HostsManager.RemoveEntry(item.Info.EffectiveDomainName);
             if (customServerProcesses.TryGetValue(item.Info, out var process) && process != null)
             {
                 this.StopCustomServer(item.Info);

@@ -19,6 +19,14 @@ public class ProjectInfo
 
     public string DomainName { get; set; }
 
+    /// <summary>
+    /// The name written to the hosts file and the vhost: DomainName, or Name + ".local" when that
+    /// is empty.
+    /// </summary>
+    [JsonIgnore]
+    [BsonIgnore]
+    public string EffectiveDomainName => string.IsNullOrEmpty(DomainName) ? Name + ".local" : DomainName;
+
     public string Location { get; set; }
 
     /// <summary>

@@ -226,7 +226,7 @@ namespace DevEnvX.Views
                 phpPath = phpPath.Substring(0, phpPath.Length - 1);
             // With no domain name the server name defaults to Name + ".local", for example "blog"
             // becomes "blog.local".
-            string servername = string.IsNullOrEmpty(projInfo.DomainName) ? (projInfo.Name + ".local") : projInfo.DomainName;
+            string servername = projInfo.EffectiveDomainName;
             string filename = $"../apache24/conf/vhosts/{projInfo.Name}_{projInfo.Port}.conf";
             if (File.Exists(filename))
             {
@@ -354,7 +354,7 @@ namespace DevEnvX.Views
                     StopCustomServer(info);
                 }
             }
-            MainWindow.Current.HostsManager.RemoveEntry(string.IsNullOrEmpty(info.DomainName) ? info.Name + ".local" : info.DomainName);
+            MainWindow.Current.HostsManager.RemoveEntry(info.EffectiveDomainName);
             StartServerCheck(out int customWebs, out int apaWebs);
             StartServer2(customWebs, apaWebs);
         }
@@ -478,7 +478,7 @@ namespace DevEnvX.Views
                                 customServerProcesses[projInfo].EnableRaisingEvents = true;
                                 customServerProcesses[projInfo].Exited += CustomServerProcess_Exited;
 
-                                var servername = string.IsNullOrEmpty(projInfo.DomainName) ? (projInfo.Name + ".local") : projInfo.DomainName;
+                                var servername = projInfo.EffectiveDomainName;
                                 MainWindow.Current.HostsManager.AddEntry("127.0.0.1", servername);
                             }
                         }
