@@ -198,7 +198,7 @@ namespace DevEnvX.Panes
                 var info = running.FirstOrDefault(r => r.Id == item.Id);
                 var projLbItem = new ProjectListBoxItem(info ?? item, ProjectListBoxItem_Command);
                 if (info != null)
-                    projLbItem.SetState(2);
+                    projLbItem.SetState(ProjectState.Running);
                 listMyProjects.Items.Add(projLbItem);
             }
         }
@@ -281,7 +281,7 @@ namespace DevEnvX.Panes
                 }
                 if (!exists)
                 {
-                    this.AddPhpProject(dropData[0]);
+                    this.AddProject(dropData[0]);
                 }
             }
         }
@@ -311,7 +311,7 @@ namespace DevEnvX.Panes
 
         public virtual List<RunCommand> GetRunCommands() => new List<RunCommand>() { new RunCommand() { Name = "debug" }, new RunCommand() { Name = "release" } };
 
-        private void AddPhpProject(string projDir)
+        private void AddProject(string projDir)
         {
             var name = Path.GetFileName(projDir);
             var port = GetPort();
@@ -345,8 +345,6 @@ namespace DevEnvX.Panes
             myProjects.Insert(projInfo);
             listMyProjects.SelectedIndex = 0;
             listMyProjects.ScrollIntoView(listMyProjects.SelectedItem);
-
-            _ = projInfo.Id;
         }
 
         private void removeProject_MenuItem_Click(object sender, RoutedEventArgs e)
@@ -533,9 +531,9 @@ namespace DevEnvX.Panes
                 }
                 // This start branch runs when no process is recorded for the project; a process
                 // found just above was killed and removed, so the entry is normally gone by now.
-                if (!customServerProcesses.TryGetValue(projInfo, out var process2) || process2 == null || customServerProcesses[projInfo].HasExited)
+                if (!customServerProcesses.TryGetValue(projInfo, out var runningProcess) || runningProcess == null || customServerProcesses[projInfo].HasExited)
                 {
-                    projLbItem.SetState(2);
+                    projLbItem.SetState(ProjectState.Running);
                     var envVar = LocalEnvVar.Load();
                     switch (LitProjectType)
                     {
@@ -565,7 +563,7 @@ namespace DevEnvX.Panes
                     else
                     {
                         projLbItem.Info.Running = false;
-                        projLbItem.SetState(0);
+                        projLbItem.SetState(ProjectState.Stopped);
                         MessageBox.Show("未配置 " + runCommand.Name + " 运行脚本");
                     }
                 }
@@ -573,7 +571,7 @@ namespace DevEnvX.Panes
             catch (Exception e)
             {
                 projLbItem.Info.Running = false;
-                projLbItem.SetState(0);
+                projLbItem.SetState(ProjectState.Stopped);
                 MessageBox.Show("启动失败：" + e.Message);
             }
         }
@@ -599,7 +597,7 @@ namespace DevEnvX.Panes
                 {
                     if (item.Info == projInfo)
                     {
-                        item.SetState(0);
+                        item.SetState(ProjectState.Stopped);
                         // The entry is removed only if the project is still in the visible list; a
                         // project hidden by the filter or search keeps its entry.
                         customServerProcesses.Remove(item.Info);
@@ -646,7 +644,7 @@ namespace DevEnvX.Panes
 
             var projInfo = listMyProjects.SelectedItem as ProjectListBoxItem;
             projInfo.Info.Running = false;
-            projInfo.SetState(0);
+            projInfo.SetState(ProjectState.Stopped);
             StopProjectServe(projInfo);
         }
 
@@ -701,9 +699,6 @@ namespace DevEnvX.Panes
             // existing boxes are reused and only their checked state is refreshed.
             if (fileInfo.LastWriteTime != label_txt_lastWriteTime)
             {
-                foreach (CheckBox item in projLabelPanel.Children)
-                {
-                }
                 // 重置标签列表
                 projLabelPanel.Children.Clear();
                 label_txt_lastWriteTime = fileInfo.LastWriteTime;
@@ -847,7 +842,7 @@ namespace DevEnvX.Panes
             dlg.SelectedPath = Path.GetFullPath(dir + MainWindow.Current.SelectedLangText);
             if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                this.AddPhpProject(dlg.SelectedPath);
+                this.AddProject(dlg.SelectedPath);
             }
         }
 

@@ -78,8 +78,7 @@ internal class PHPControlPane : BaseControlPane
                 if (index != -1)
                 {
                     item.Info.Running = true;
-                    // Index 2 is the "running" label in ProjectListBoxItem.SetState.
-                    item.SetState(2);
+                    item.SetState(ProjectState.Running);
                     // Removing the matched file stops a later item with the same name and port
                     // from claiming it as well.
                     vhostFiles.RemoveAt(index);
