@@ -19,7 +19,6 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using MessageBox = HandyControl.Controls.MessageBox;
 using Window = System.Windows.Window;
-using OSVersion = System.String;
 using System.Windows.Media.Animation;
 using System.Windows.Media;
 using NLog;
@@ -65,7 +64,7 @@ public partial class MainWindow : HandyControl.Controls.Window
     System.Net.IPEndPoint? dezIPEndPoint;
 
     public IApacheHttpdController? ApaCtlClient;
-    public IApacheHttpdController? ApaCtlClient2;
+    public IApacheHttpdController? ApaCtlBackgroundClient;
     public IHostsManager? HostsManager;
     public CoreWebView2Environment CWV2Env { get; private set; }
     public List<int> ReservedPorts { get; private set; } = new() { Aria2RpcSrvPort };
@@ -299,14 +298,14 @@ public partial class MainWindow : HandyControl.Controls.Window
                             {
 #pragma warning disable CS0612 // 类型或成员已过时
                                 ApaCtlClient = new ServiceWire.TcpIp.TcpClient<IApacheHttpdController>(new ServiceWire.TcpIp.TcpEndPoint(dezIPEndPoint, 2500)).Proxy;
-                                ApaCtlClient2 = new ServiceWire.TcpIp.TcpClient<IApacheHttpdController>(new ServiceWire.TcpIp.TcpEndPoint(dezIPEndPoint, 2500)).Proxy;
+                                ApaCtlBackgroundClient = new ServiceWire.TcpIp.TcpClient<IApacheHttpdController>(new ServiceWire.TcpIp.TcpEndPoint(dezIPEndPoint, 2500)).Proxy;
                                 HostsManager = new ServiceWire.TcpIp.TcpClient<IHostsManager>(new ServiceWire.TcpIp.TcpEndPoint(dezIPEndPoint, 2500)).Proxy;
 #pragma warning restore CS0612 // 类型或成员已过时
                             }
                             else
                             {
                                 ApaCtlClient = new ApacheHttpdController();
-                                ApaCtlClient2 = ApaCtlClient;
+                                ApaCtlBackgroundClient = ApaCtlClient;
                                 HostsManager = new HostsManager();
                                 Dispatcher.Invoke(() =>
                                 {
@@ -324,7 +323,7 @@ public partial class MainWindow : HandyControl.Controls.Window
             else
             {
                 ApaCtlClient = new ApacheHttpdController();
-                ApaCtlClient2 = ApaCtlClient;
+                ApaCtlBackgroundClient = ApaCtlClient;
                 HostsManager = new HostsManager();
             }
             foreach (var item in cbbPlatform.Items)
@@ -334,7 +333,7 @@ public partial class MainWindow : HandyControl.Controls.Window
             if (ApaCtlClient != null)
             {
                 ApaCtlClient.Init(Path.GetFullPath("../apache24/bin/httpd.exe"), "ApacheHTTPServer");
-                ApaCtlClient2.Init(Path.GetFullPath("../apache24/bin/httpd.exe"), "ApacheHTTPServer");
+                ApaCtlBackgroundClient.Init(Path.GetFullPath("../apache24/bin/httpd.exe"), "ApacheHTTPServer");
                 UpdatePanes();
             }
             else
@@ -345,7 +344,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                     {
 #pragma warning disable CS0612 // 类型或成员已过时
                         ApaCtlClient = new ServiceWire.TcpIp.TcpClient<IApacheHttpdController>(new ServiceWire.TcpIp.TcpEndPoint(dezIPEndPoint, 2500)).Proxy;
-                        ApaCtlClient2 = new ServiceWire.TcpIp.TcpClient<IApacheHttpdController>(new ServiceWire.TcpIp.TcpEndPoint(dezIPEndPoint, 2500)).Proxy;
+                        ApaCtlBackgroundClient = new ServiceWire.TcpIp.TcpClient<IApacheHttpdController>(new ServiceWire.TcpIp.TcpEndPoint(dezIPEndPoint, 2500)).Proxy;
                         HostsManager = new ServiceWire.TcpIp.TcpClient<IHostsManager>(new ServiceWire.TcpIp.TcpEndPoint(dezIPEndPoint, 2500)).Proxy;
 #pragma warning restore CS0612 // 类型或成员已过时
                     }
@@ -360,14 +359,14 @@ public partial class MainWindow : HandyControl.Controls.Window
                     if (ApaCtlClient == null)
                     {
                         ApaCtlClient = new ApacheHttpdController();
-                        ApaCtlClient2 = ApaCtlClient;
+                        ApaCtlBackgroundClient = ApaCtlClient;
                     }
                     if (HostsManager == null)
                     {
                         HostsManager = new HostsManager();
                     }
                     ApaCtlClient.Init(Path.GetFullPath("../apache24/bin/httpd.exe"), "ApacheHTTPServer");
-                    ApaCtlClient2.Init(Path.GetFullPath("../apache24/bin/httpd.exe"), "ApacheHTTPServer");
+                    ApaCtlBackgroundClient.Init(Path.GetFullPath("../apache24/bin/httpd.exe"), "ApacheHTTPServer");
                     Dispatcher.Invoke(() =>
                     {
                         UpdatePanes();
@@ -1101,22 +1100,22 @@ public partial class MainWindow : HandyControl.Controls.Window
         {
             var file = downloadUrl.Substring(downloadUrl.LastIndexOf("/") + 1);
             file = WebUtility.UrlDecode(file);
-            ProcessStartInfo startInfo21 = new ProcessStartInfo()
+            ProcessStartInfo downloadInfo = new ProcessStartInfo()
             {
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + "../apps/",
                 FileName = AppDomain.CurrentDomain.BaseDirectory + "../apps/aria2/aria2c.exe",
                 Arguments = $"\"{downloadUrl.Replace("\"", "%22")}\" --allow-overwrite=true --auto-file-renaming=false"
             };
-            Process.Start(startInfo21).WaitForExit();
+            Process.Start(downloadInfo).WaitForExit();
 
-            ProcessStartInfo startInfo22 = new ProcessStartInfo()
+            ProcessStartInfo extractInfo = new ProcessStartInfo()
             {
                 WorkingDirectory = dest != null ? Path.GetFullPath("../" + dest + "/") : Path.GetFullPath("../"),
                 FileName = AppDomain.CurrentDomain.BaseDirectory + "../apps/7z/7z.exe",
             };
-            string extractPath = Path.GetFullPath("../apps/" + file);
-            startInfo22.Arguments = $"x \"{extractPath.Replace("\"", "")}\" -o.\\ -aoa";
-            Process.Start(startInfo22).WaitForExit();
+            string archivePath = Path.GetFullPath("../apps/" + file);
+            extractInfo.Arguments = $"x \"{archivePath.Replace("\"", "")}\" -o.\\ -aoa";
+            Process.Start(extractInfo).WaitForExit();
             Thread.Sleep(1000);
             File.Delete(AppDomain.CurrentDomain.BaseDirectory + "../apps/" + file);
 

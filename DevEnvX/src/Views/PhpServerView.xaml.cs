@@ -57,9 +57,9 @@ namespace DevEnvX.Views
         private DevEnvX.Panes.PHPControlPane controlPane { get; set; }
         /// <summary>
         /// On the UI thread this returns ApaCtlClient. Anywhere else, VerifyAccess throws
-        /// InvalidOperationException and ApaCtlClient2 is returned instead. The Task.Run lambdas in
-        /// StartServer2, StopServer and apacheAsService_Checked read this property inside the task,
-        /// so they get ApaCtlClient2.
+        /// InvalidOperationException and ApaCtlBackgroundClient is returned instead. The Task.Run
+        /// lambdas in StartServer2, StopServer and apacheAsService_Checked read this property
+        /// inside the task, so they get ApaCtlBackgroundClient.
         /// </summary>
         private ApaCtlLib.IApacheHttpdController ApaCtlClient
         {
@@ -72,7 +72,7 @@ namespace DevEnvX.Views
                 }
                 catch (InvalidOperationException)
                 {
-                    return MainWindow.Current.ApaCtlClient2;
+                    return MainWindow.Current.ApaCtlBackgroundClient;
                 }
             }
         }
@@ -440,15 +440,15 @@ namespace DevEnvX.Views
 
             // ServerName and Listen are commented out in httpd.conf, so the ports come only from
             // Listen.conf. Only the first match of each is changed.
-            int line1 = ArrayFindIndex(lines, "ServerName");
-            if (line1 != -1)
-                lines[line1] = "#ServerName";
-            int line2 = ArrayFindIndex(lines, "Listen");
-            if (line2 != -1)
-                lines[line2] = "#Listen";
+            int serverNameLine = ArrayFindIndex(lines, "ServerName");
+            if (serverNameLine != -1)
+                lines[serverNameLine] = "#ServerName";
+            int listenLine = ArrayFindIndex(lines, "Listen");
+            if (listenLine != -1)
+                lines[listenLine] = "#Listen";
             File.WriteAllLines(httpdPath, lines);
 
-            StringBuilder list80 = new StringBuilder();
+            StringBuilder listenConf = new StringBuilder();
             List<int> ports = new List<int>();
             foreach (ProjectListBoxItem item in controlPane.listMyProjects.Items)
             {
@@ -506,7 +506,7 @@ namespace DevEnvX.Views
                                     ports.Add(projInfo.Port);
                                     // Each port gets one Listen line. For example, projects on 80,
                                     // 80 and 8081 give "Listen 80" and "Listen 8081".
-                                    list80.AppendLine("Listen " + projInfo.Port);
+                                    listenConf.AppendLine("Listen " + projInfo.Port);
                                 }
                             }
                             else
@@ -515,7 +515,7 @@ namespace DevEnvX.Views
                                 {
                                     item.SetState(ProjectState.Starting);
                                     ports.Add(projInfo.Port);
-                                    list80.AppendLine("Listen " + projInfo.Port);
+                                    listenConf.AppendLine("Listen " + projInfo.Port);
                                 }
                                 else
                                 {
@@ -536,7 +536,7 @@ namespace DevEnvX.Views
                 }
             }
 
-            File.WriteAllText("../apache24/conf/vhosts/Listen.conf", list80.ToString());
+            File.WriteAllText("../apache24/conf/vhosts/Listen.conf", listenConf.ToString());
 
             string[] phpDirs = Directory.GetDirectories("../php/");
             foreach (var dir in phpDirs)
@@ -565,8 +565,8 @@ namespace DevEnvX.Views
                         // The value is taken between the first and the last quote. For example,
                         // extension_dir = "C:/p/ext" gives C:/p/ext.
                         int valueStart = phpiContent[i].IndexOf("\"") + 1;
-                        string extensionDirBackup = phpiContent[i].Substring(valueStart, phpiContent[i].LastIndexOf("\"") - valueStart);
-                        if (extensionDir != extensionDirBackup)
+                        string currentExtensionDir = phpiContent[i].Substring(valueStart, phpiContent[i].LastIndexOf("\"") - valueStart);
+                        if (extensionDir != currentExtensionDir)
                         {
                             phpiContent[i] = "extension_dir = \"" + Path.GetFullPath("../php/" + dir).Replace("\\", "/") + "/ext\"";
                             hasChanged = true;
@@ -597,7 +597,6 @@ namespace DevEnvX.Views
         {
             string httpdPath = Path.GetFullPath("../apache24/conf/httpd.conf");
             Process.Start(Path.GetFullPath("../apps/notepad3/notepad3.exe"), httpdPath);
-            return;
         }
 
         private void apacheListenToggle_Checked(object sender, RoutedEventArgs e)
