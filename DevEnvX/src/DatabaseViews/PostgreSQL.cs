@@ -30,15 +30,14 @@ namespace DevEnvX.DatabaseViews
         {
             const string starter = @"pgsql/bin/pg_ctl.exe";
             const string initdb = @"pgsql/bin/initdb.exe";
-            var selectedPHPVer = pgsqlVerName as string;
             // All paths are built relative to the process working directory, so "../pgsql" depends
             // on where the tool was started from.
-            var starterFileName = Path.GetFullPath(__baseDir + "/" + selectedPHPVer + "/" + starter);
+            var starterFileName = Path.GetFullPath(__baseDir + "/" + pgsqlVerName + "/" + starter);
             if (!File.Exists(starterFileName))
             {
                 return;
             }
-            var exePath = Path.GetFullPath(__baseDir + "/" + selectedPHPVer + "/" + __exePath);
+            var exePath = Path.GetFullPath(__baseDir + "/" + pgsqlVerName + "/" + __exePath);
             // A postgres process counts as this version's server only when its full executable
             // path matches; a running server of another version does not block the start.
             var pros = Process.GetProcessesByName(__processName);
@@ -55,8 +54,8 @@ namespace DevEnvX.DatabaseViews
             }
             try
             {
-                var workDir = __baseDir + "/" + selectedPHPVer;
-                var dataDir = __baseDir + "/" + selectedPHPVer + "/data";
+                var workDir = __baseDir + "/" + pgsqlVerName;
+                var dataDir = __baseDir + "/" + pgsqlVerName + "/data";
 
                 // A data directory with only subfolders and no top-level files still counts as
                 // empty and triggers the cluster prompt.
@@ -75,7 +74,7 @@ namespace DevEnvX.DatabaseViews
                                 Process pro = new Process();
                                 pro.StartInfo = new ProcessStartInfo
                                 {
-                                    FileName = Path.GetFullPath(__baseDir + "/" + selectedPHPVer + "/" + initdb),
+                                    FileName = Path.GetFullPath(__baseDir + "/" + pgsqlVerName + "/" + initdb),
                                     Arguments = "-D ./data -U postgres -W -E UTF8 --locale=C",
                                     WorkingDirectory = workDir
                                 };
@@ -105,7 +104,7 @@ namespace DevEnvX.DatabaseViews
                 // created first on every start.
                 Directory.CreateDirectory(workDir + "/logs");
 
-                var pro2 = new Process()
+                var starterProcess = new Process()
                 {
                     StartInfo = {
                         FileName = starterFileName,
@@ -115,7 +114,7 @@ namespace DevEnvX.DatabaseViews
                         WorkingDirectory = workDir
                     }
                 };
-                pro2.Start();
+                starterProcess.Start();
             }
             catch (Exception ex)
             {
@@ -141,16 +140,15 @@ namespace DevEnvX.DatabaseViews
 
 
             var pgsqlBase = BaseDir + "/" + pgsqlVer;
-            var dataDir = BaseDir + "/" + pgsqlVer + "/data";
-            var pro3 = new Process();
+            var stopperProcess = new Process();
             var stopper = Path.GetFullPath(BaseDir + "/" + pgsqlVer + @"/pgsql/bin/pg_ctl.exe");
-            pro3.StartInfo.FileName = "cmd";
+            stopperProcess.StartInfo.FileName = "cmd";
             // With /K the outer quotes wrap the whole command so the quoted stopper path keeps its
             // spaces; "&exit" closes the console after pg_ctl returns.
-            pro3.StartInfo.Arguments = "/K \"\"" + stopper + "\" -D data -l logs/log.txt stop\"&exit";
-            pro3.StartInfo.WorkingDirectory = pgsqlBase;
+            stopperProcess.StartInfo.Arguments = "/K \"\"" + stopper + "\" -D data -l logs/log.txt stop\"&exit";
+            stopperProcess.StartInfo.WorkingDirectory = pgsqlBase;
 
-            pro3.Start();
+            stopperProcess.Start();
 
         }
         public override string GetVerName(LocalEnvVar localEnvVar)
@@ -226,7 +224,7 @@ namespace DevEnvX.DatabaseViews
             try
             {
 
-                var redisCli = new Process()
+                var redisServer = new Process()
                 {
                     StartInfo = {
                         FileName = starter,
@@ -236,7 +234,7 @@ namespace DevEnvX.DatabaseViews
 
                     }
                 };
-                redisCli.Start();
+                redisServer.Start();
             }
             catch (Exception ex)
             {
