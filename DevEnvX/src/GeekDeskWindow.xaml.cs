@@ -25,8 +25,6 @@ public partial class GeekDeskWindow : Window
         // The desk is initialized with the XDesk.gd data file after the add-to-stream menu item is
         // hidden.
         geekDesk.InitDesk("XDesk.gd");
-
-        Dispatcher.BeginInvoke(new Action(() => { }));
     }
 
     private void Window_Closing(object sender, CancelEventArgs e)

@@ -47,7 +47,7 @@ public class LocalEnvVar
     {
         if (!File.Exists(filename))
         {
-            var t = new LocalEnvVar
+            return new LocalEnvVar
             {
                 PhpPath = Directory.GetDirectories("../php")
                     .Select(item => Path.GetFileName(item)).Where(item => item.StartsWith("php-8"))?.Last(),
@@ -57,8 +57,6 @@ public class LocalEnvVar
                 MySQLPath = Directory.GetDirectories("../mysql")
                     .Select(item => Path.GetFileName(item)).Where(item => item.StartsWith("mysql-8"))?.Last()
             };
-
-            return t;
         }
 
         // Fields absent from the JSON keep their initializer values, so PHP, Node, Composer and
@@ -189,7 +187,7 @@ public class LocalEnvVar
         // The drive prefix such as "D:" is emitted before cd, because cd alone does not switch
         // drives in cmd.
         var lastDir = Path.GetFullPath(workDir);
-        scripts.Add((lastDir.Substring(0, 2) ?? "") + "");
+        scripts.Add(lastDir.Substring(0, 2));
         scripts.Add("cd " + lastDir);
 
         if (composerEnv != null)

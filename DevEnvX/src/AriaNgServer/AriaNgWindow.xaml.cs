@@ -38,9 +38,9 @@ namespace DevEnvX.AriaNgServer
 
 			string links = $"http://127.0.0.1:{Server.Instance.Port}" + "/ariang/#!/settings/rpc/set?protocol=http&host=localhost&port={0}&interface=jsonrpc&secret={1}";
 			webViewHome.Source = new Uri($"http://www.devportal.example/devenvx/devnav.html");
-			string SecretEncoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(MainWindow.Current.Aria2RpcSecret));
+			string secretEncoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(MainWindow.Current.Aria2RpcSecret));
 
-			string url = string.Format(links, 6901, SecretEncoded);
+			string url = string.Format(links, MainWindow.Aria2RpcSrvPort, secretEncoded);
 			webViewAriaNg.Source = new Uri(url);
 
 			appsList = new AppsList(lstApps);
@@ -73,7 +73,7 @@ namespace DevEnvX.AriaNgServer
 			
 
 				// 弹出自定义弹窗
-				Dispatcher.BeginInvoke((Action)(() =>
+				Dispatcher.BeginInvoke(() =>
 				{
 					var confirmResult = HandyControl.Controls.MessageBox.Show($"下载: ..."+ uriTip+"", "是否下载", MessageBoxButton.YesNo, MessageBoxImage.Question);
 
@@ -81,11 +81,11 @@ namespace DevEnvX.AriaNgServer
 					{
 						MainWindow.Current.Aria2Download(e.DownloadOperation.Uri);
 					}
-				}));
+				});
 			}
-			catch (Exception Exep)
+			catch (Exception ex)
 			{
-				MessageBox.Show("error:"+ Exep.Message);
+				MessageBox.Show("error:"+ ex.Message);
 			}
 		}
 
@@ -303,8 +303,8 @@ namespace DevEnvX.AriaNgServer
 					Directory.CreateDirectory("../" + pkgType);
 					if (File.Exists("../" + pkgType + "/" + item))
 					{
-						var confirmResult2 = MessageBox.Show($"文件已存在，是否覆盖？", "安装", MessageBoxButton.YesNo, MessageBoxImage.Question);
-						if (confirmResult2 == MessageBoxResult.Yes)
+						var confirmResult = MessageBox.Show($"文件已存在，是否覆盖？", "安装", MessageBoxButton.YesNo, MessageBoxImage.Question);
+						if (confirmResult == MessageBoxResult.Yes)
 						{
 							try
 							{

@@ -140,8 +140,6 @@ namespace DevEnvX.Dialogs
         /// </summary>
         private void composerRepo_Menu_Click(object sender, RoutedEventArgs e)
         {
-            var phpExe = Path.GetFullPath("../php/" + cbbPHPs.SelectedItem?.ToString());
-            var composerPhar = Path.GetFullPath("../apps/composer/" + cbbComposers.SelectedItem?.ToString()).Replace("\\", "/");
             var cmdline = $"composer config -g repo.packagist composer {(sender as MenuItem).Tag}";
             ExecCmd(false, cmdline);
         }
@@ -193,7 +191,6 @@ namespace DevEnvX.Dialogs
 
         private void nodeJsRepo_MenuItem_Click(object sender, RoutedEventArgs e)
         {
-            var nodeExe = Path.GetFullPath("../node/" + cbbPHPs.SelectedItem?.ToString());
             // The Tag of the clicked menu item is the registry URL passed to npm.
             var cmdline = $"npm config set registry {(sender as MenuItem).Tag}";
             ExecCmd(false, cmdline);

@@ -109,7 +109,7 @@ public partial class PHPMoreSettingsDialog : System.Windows.Window
         {
             return;
         }
-        bool ff = false;
+        bool hasChanged = false;
         string filePath = Path.GetFullPath(phpDir + "/php.ini");
         var iniLines = File.ReadAllLines(filePath);
 
@@ -123,13 +123,13 @@ public partial class PHPMoreSettingsDialog : System.Windows.Window
 
                 if (phpExtList.Contains(extName) && iniLines[i].StartsWith(";"))
                 {
-                    ff = true;
+                    hasChanged = true;
                     iniLines[i] = iniLines[i].Substring(1);
                 }
             }
         }
         // The file is rewritten only when at least one line was uncommented.
-        if(ff)
+        if(hasChanged)
         {
             File.WriteAllLines(filePath, iniLines);
         }

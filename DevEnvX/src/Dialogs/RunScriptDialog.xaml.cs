@@ -288,12 +288,12 @@ namespace DevEnvX.Dialogs
         {
             // Move by remove and reinsert at the neighbour's index. The combo box shares this
             // collection, so it shows the new order too.
-            var callPathIdx = runCommandsListBox.SelectedIndex - 1;
-            if (callPathIdx < 0) return;
+            var newIndex = runCommandsListBox.SelectedIndex - 1;
+            if (newIndex < 0) return;
             var rc = runCommandsListBox.SelectedItem as RunCommand;
             runCommands.Remove(rc);
-            runCommands.Insert(callPathIdx, rc);
-            runCommandsListBox.SelectedIndex = callPathIdx;
+            runCommands.Insert(newIndex, rc);
+            runCommandsListBox.SelectedIndex = newIndex;
             // Removing the combo box's selected item clears its selection, so it is set again.
             if (cbbRunCommands.SelectedItem == null)
                 cbbRunCommands.SelectedItem = rc;
@@ -301,13 +301,13 @@ namespace DevEnvX.Dialogs
 
         private void btnPosDown_Click(object sender, RoutedEventArgs e)
         {
-            var callPathIdx = runCommandsListBox.SelectedIndex + 1;
+            var newIndex = runCommandsListBox.SelectedIndex + 1;
             // Past the end means the item is already last.
-            if (callPathIdx >= runCommandsListBox.Items.Count) return;
+            if (newIndex >= runCommandsListBox.Items.Count) return;
             var rc = runCommandsListBox.SelectedItem as RunCommand;
             runCommands.Remove(rc);
-            runCommands.Insert(callPathIdx, rc);
-            runCommandsListBox.SelectedIndex = callPathIdx;
+            runCommands.Insert(newIndex, rc);
+            runCommandsListBox.SelectedIndex = newIndex;
             if (cbbRunCommands.SelectedItem == null)
                 cbbRunCommands.SelectedItem = rc;
         }
