@@ -37,7 +37,7 @@ namespace DevEnvX.Views
 
             public static PhpStarterConfig Load()
             {
-                if (!File.Exists("config/phpstarter.config"))
+                if (!File.Exists(FileName))
                     return new PhpStarterConfig();
                 return JsonConvert.DeserializeObject<PhpStarterConfig>(File.ReadAllText(FileName));
             }
